@@ -8,6 +8,7 @@ using System.Data.Linq.Mapping;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace LinqToSql
@@ -86,7 +87,7 @@ namespace LinqToSql
 			// The key is built from the tree before partial evaluation. Captured variables
 			// therefore appear as member accesses, and queries differing only in their values
 			// share one SQL text. Executor collects those values on each execution.
-			string key = syntaxHelper.GetType().GUID + expression.ToString();
+			string key = GetTypeGuid(syntaxHelper.GetType()) + expression.ToString();
 			if (parserCache.ContainsKey(key))
 			{
 				return parserCache[key];
@@ -160,8 +161,8 @@ namespace LinqToSql
 
 			// Key covers result type, source type and call text, so equal calls over different
 			// element types compile separately.
-			string key = queryableMethod.Type.GUID +
-				queryableMethod.Arguments[0].Type.GUID.ToString() +
+			string key = GetTypeGuid(queryableMethod.Type) +
+				GetTypeGuid(queryableMethod.Arguments[0].Type).ToString() +
 				queryableMethod.ToString();
 
 			if (queryableExecutorCache.ContainsKey(key))
@@ -499,11 +500,21 @@ namespace LinqToSql
 
 		private void EmitOrderBy()
 		{
-			// ThenBy is visited before its OrderBy, so the OrderBy ends on top of the stack and is
-			// enumerated first: OrderBy(a).ThenBy(b) gives "ORDER BY a, b". Repeated clauses are
+			// ThenBy is visited before its OrderBy, so the stack enumerates the calls in written
+			// order. In LINQ a later OrderBy sorts first and the orderings before it only break
+			// its ties, so each OrderBy and its ThenBys move in front of them:
+			// OrderBy(a).ThenBy(b).OrderBy(c) gives "ORDER BY c, a, b". Repeated clauses are
 			// dropped.
+			List<OrderByHandler> orderedHandlers = new List<OrderByHandler>();
+			int position = 0;
+			foreach (OrderByHandler handler in orderByHandlers)
+			{
+				position = handler.StartsOrdering ? 0 : position;
+				orderedHandlers.Insert(position++, handler);
+			}
+
 			IEnumerable<string> orderByClauses =
-				orderByHandlers.Select(handler => handler.GetOrderByClause());
+				orderedHandlers.Select(handler => handler.GetOrderByClause());
 
 			string orderBy = string.Join(", ", orderByClauses.Distinct().ToArray());
 
@@ -601,7 +612,7 @@ namespace LinqToSql
 			bool isGrouping =
 				type.Name == "IGrouping`2"
 				|| genericArguments.Any(t => t.Name == "IGrouping`2")
-				|| typesFromGroupBy.ContainsKey(type.GUID);
+				|| typesFromGroupBy.ContainsKey(GetTypeGuid(type));
 
 			Type tableAttributeType = typeof(TableAttribute);
 
@@ -613,7 +624,7 @@ namespace LinqToSql
 
 			foreach (Type groupedType in groupedTypes)
 			{
-				typesFromGroupBy[groupedType.GUID] = groupedType;
+				typesFromGroupBy[GetTypeGuid(groupedType)] = groupedType;
 			}
 
 			return isGrouping;
@@ -660,6 +671,21 @@ namespace LinqToSql
 			}
 
 			return indentation.ToString();
+		}
+
+		/// <summary>
+		/// What .NET Framework's Type.GUID gives a type without a GuidAttribute: a GUID hashed from
+		/// the type's name, the generic definition's for a generic type. Mono's Type.GUID is empty
+		/// for every such type, which would make all placeholders and cache keys equal.
+		/// </summary>
+		private static Guid GetTypeGuid(Type type)
+		{
+			Type namedType = type.IsGenericType ? type.GetGenericTypeDefinition() : type;
+
+			using (MD5 md5 = MD5.Create())
+			{
+				return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(namedType.FullName)));
+			}
 		}
 
 		private static Expression StripQuotes(Expression e)
@@ -913,8 +939,8 @@ namespace LinqToSql
 				StringBuilder sb =
 					new StringBuilder(lambdaHandler.ReplaceAliases(aliasedExpression));
 
-				sb.Replace(tableType.GUID.ToString(), SqlExpressionParser.GetTableAlias(indentLevel).ToString());
-				sb.Replace(returnType.GUID.ToString(), SqlExpressionParser.GetTableAlias(indentLevel).ToString());
+				sb.Replace(GetTypeGuid(tableType).ToString(), SqlExpressionParser.GetTableAlias(indentLevel).ToString());
+				sb.Replace(GetTypeGuid(returnType).ToString(), SqlExpressionParser.GetTableAlias(indentLevel).ToString());
 
 				return sb.ToString();
 			}
@@ -1119,7 +1145,7 @@ namespace LinqToSql
 
 			private static StringBuilder GetJoinExpression(LambdaExpressionHandler handler, Type type, string tableAlias)
 			{
-				return handler.GetExpressionAsString(false).Replace(type.GUID.ToString(), tableAlias);
+				return handler.GetExpressionAsString(false).Replace(GetTypeGuid(type).ToString(), tableAlias);
 			}
 
 			/// <summary>
@@ -1132,9 +1158,9 @@ namespace LinqToSql
 			{
 				StringBuilder sb =
 					new StringBuilder(expression);
-				sb.Replace(leftReturnType.GUID.ToString(), SqlExpressionParser.GetTableAlias(indentLevel + 1));
-				sb.Replace(rightReturnType.GUID.ToString(), SqlExpressionParser.GetTableAlias(indentLevel + 2));
-				sb.Replace(this.selector.Body.Type.GUID.ToString() + ".", string.Empty);
+				sb.Replace(GetTypeGuid(leftReturnType).ToString(), SqlExpressionParser.GetTableAlias(indentLevel + 1));
+				sb.Replace(GetTypeGuid(rightReturnType).ToString(), SqlExpressionParser.GetTableAlias(indentLevel + 2));
+				sb.Replace(GetTypeGuid(this.selector.Body.Type).ToString() + ".", string.Empty);
 				sb.Replace(GetTableAlias(indentLevel) + ".", string.Empty);
 
 				return sb.ToString();
@@ -1240,9 +1266,9 @@ namespace LinqToSql
 			{
 				StringBuilder sb =
 					new StringBuilder(expression);
-				sb.Replace(leftReturnType.GUID.ToString(), SqlExpressionParser.GetTableAlias(indentLevel + 1));
-				sb.Replace(rightReturnType.GUID.ToString(), SqlExpressionParser.GetTableAlias(indentLevel + 2));
-				sb.Replace(this.selector.Body.Type.GUID.ToString() + ".", string.Empty);
+				sb.Replace(GetTypeGuid(leftReturnType).ToString(), SqlExpressionParser.GetTableAlias(indentLevel + 1));
+				sb.Replace(GetTypeGuid(rightReturnType).ToString(), SqlExpressionParser.GetTableAlias(indentLevel + 2));
+				sb.Replace(GetTypeGuid(this.selector.Body.Type).ToString() + ".", string.Empty);
 				sb.Replace(GetTableAlias(indentLevel) + ".", string.Empty);
 
 				return sb.ToString();
@@ -1260,9 +1286,13 @@ namespace LinqToSql
 
 			private readonly LambdaExpressionHandler lambdaHandler;
 
+			private readonly bool startsOrdering;
+			public bool StartsOrdering { get { return this.startsOrdering; } }
+
 			private OrderByHandler(SqlExpressionParser outerStatement, int indentLevel, MethodCallExpression expression)
 			{
 				this.outerStatement = outerStatement;
+				this.startsOrdering = expression.Method.Name.StartsWith("OrderBy");
 
 				if (expression.Method.Name == "OrderByDescending" || expression.Method.Name == "ThenByDescending")
 				{
@@ -1323,13 +1353,15 @@ namespace LinqToSql
 
 				// Each operand becomes a complete sub-statement one level deeper.
 				// GetSetOperationClause joins their text around the syntax helper's keyword.
-				this.leftStatement =
-					new SqlExpressionParser(indentLevel + 1, outerStatement, outerStatement.syntaxHelper);
-				leftStatement.Translate(GetSourceExpression(expression, 0));
-
+				// Executor collects the left operand's values before the right's and names them
+				// from the end, so the right operand is numbered first and the left continues.
 				this.rightStatement =
 					new SqlExpressionParser(indentLevel + 1, outerStatement, outerStatement.syntaxHelper);
 				rightStatement.Translate(GetSourceExpression(expression, 1));
+
+				this.leftStatement =
+					new SqlExpressionParser(indentLevel + 1, rightStatement, outerStatement.syntaxHelper);
+				leftStatement.Translate(GetSourceExpression(expression, 0));
 
 				this.operation = expression.Method.Name;
 				this.returnType = expression.Arguments[0].Type.GetGenericArguments()[0];
@@ -1425,7 +1457,7 @@ namespace LinqToSql
 
 				this.lambdaExpression = new Normalizer().Normalize(lambdaExpression) as LambdaExpression;
 
-				this.lambaExpressionId = this.lambdaExpression.Body.Type.GUID;
+				this.lambaExpressionId = GetTypeGuid(this.lambdaExpression.Body.Type);
 
 				this.parameterCount = parameterBaseIndex;
 				this.outerStatement = outerStatement;
@@ -1638,11 +1670,11 @@ namespace LinqToSql
 						return;
 
 					case ExpressionType.Equal:
-						GetBinaryOperation(" = ");
+						GetBinaryOperation(ComparesWithNull(term) ? " IS " : " = ");
 						return;
 
 					case ExpressionType.NotEqual:
-						GetBinaryOperation(" <> ");
+						GetBinaryOperation(ComparesWithNull(term) ? " IS NOT " : " <> ");
 						return;
 
 					case ExpressionType.LessThan:
@@ -1725,6 +1757,18 @@ namespace LinqToSql
 						throw new NotSupportedException(
 							string.Format("The operator '{0}' is not supported", term.NodeType));
 				}
+			}
+
+			/// <summary>
+			/// = NULL is never true in SQL, so a comparison with a null constant becomes IS NULL or
+			/// IS NOT NULL.
+			/// </summary>
+			private static bool ComparesWithNull(Expression term)
+			{
+				BinaryExpression comparison = (BinaryExpression)term;
+
+				return new[] { comparison.Left, comparison.Right }.Any(
+					operand => operand.NodeType == ExpressionType.Constant && ((ConstantExpression)operand).Value == null);
 			}
 
 			private void GetUnaryExpression(string op)
@@ -1826,6 +1870,13 @@ namespace LinqToSql
 
 			private void GetConstantValue(ConstantExpression c)
 			{
+				// Null is written as it stands and binds no value.
+				if (c.Value == null)
+				{
+					terms.Push(Expression.Constant(new BoxedConstant("NULL")));
+					return;
+				}
+
 				if (Type.GetTypeCode(c.Value.GetType()) == TypeCode.Object)
 				{
 					if (c.Value.GetType().Name.StartsWith("Query`1"))
@@ -2400,7 +2451,7 @@ namespace LinqToSql
 				if (innerTypes.Length == 0)
 				{
 					binaryExpression =
-						GetCorrelationCondition(methodType, sourceType, declaringType, declaringType.GUID + ".");
+						GetCorrelationCondition(methodType, sourceType, declaringType, GetTypeGuid(declaringType) + ".");
 				}
 				else
 				{
@@ -2416,7 +2467,7 @@ namespace LinqToSql
 						.Single();
 
 					binaryExpression =
-						GetCorrelationCondition(methodType, sourceType, memberType, declaringType.GUID + "." + memberType.GUID + ".");
+						GetCorrelationCondition(methodType, sourceType, memberType, GetTypeGuid(declaringType) + "." + GetTypeGuid(memberType) + ".");
 				}
 
 				MethodCallExpression getCorrelation =
@@ -2607,7 +2658,7 @@ namespace LinqToSql
 				}
 				else
 				{
-					name = m.Type.GUID.ToString();
+					name = GetTypeGuid(m.Type).ToString();
 				}
 
 				if (m.Expression.NodeType == ExpressionType.MemberAccess)
@@ -2615,7 +2666,7 @@ namespace LinqToSql
 					return GetHashedName((MemberExpression)m.Expression) + "." + name;
 				}
 
-				return m.Expression.Type.GUID.ToString() + "." + name;
+				return GetTypeGuid(m.Expression.Type).ToString() + "." + name;
 			}
 
 			private Type GetSourceType(Expression expression)
@@ -2774,7 +2825,7 @@ namespace LinqToSql
 					if (m.Member.DeclaringType == typeof(DateTime))
 					{
 						MethodInfo getDateValueGeneric =
-							getDateValue.MakeGenericMethod(new Type[] { m.Type });
+							getDateValue.MakeGenericMethod(new Type[] { m.Type, node.Type });
 
 						return Expression.Call(getDateValueGeneric, new Expression[] { node, Expression.Constant(m.Member.Name) });
 					}
@@ -2814,12 +2865,12 @@ namespace LinqToSql
 					throw new InvalidOperationException();
 				}
 
-				public static T GetDateValue<T>(Expression expression, string datePart)
+				public static T GetDateValue<T, TMember>(TMember member, string datePart)
 				{
 					throw new InvalidOperationException();
 				}
 
-				public static int GetStringLength(Expression expression)
+				public static int GetStringLength(string member)
 				{
 					throw new InvalidOperationException();
 				}
@@ -3093,9 +3144,9 @@ namespace LinqToSql
 
 			public static Delegate GetBinder(LambdaExpression selector)
 			{
-				string key = selector.Parameters[0].Type.GUID +
+				string key = GetTypeGuid(selector.Parameters[0].Type) +
 					selector.ToString() +
-					selector.Type.GUID;
+					GetTypeGuid(selector.Type);
 
 				if (binderCache.ContainsKey(key))
 				{
@@ -3131,10 +3182,15 @@ namespace LinqToSql
 						(MemberExpression)(memberStack[memberStack.Count - 1]).Expression);
 				}
 
-				int fieldPosition =
-					GetFieldPosition(m);
+				// A member of a DateTime column, such as OrderDate.Value.Year, is no column of its
+				// own: the column is read and the members are applied to it in memory.
+				MemberExpression column = memberStack[memberStack.Count - 1];
+				bool isDateTimeMember = column != m && GetMemberType(column) == typeof(DateTime);
 
-				if (GetAccessedType(memberStack[memberStack.Count - 1]) == selector.Parameters[0].Type)
+				int fieldPosition =
+					GetFieldPosition(isDateTimeMember ? column : m);
+
+				if (!isDateTimeMember && GetAccessedType(memberStack[memberStack.Count - 1]) == selector.Parameters[0].Type)
 				{
 					return GetFieldReader(m, fieldPosition);
 				}
@@ -3160,16 +3216,17 @@ namespace LinqToSql
 					if (m.Method.DeclaringType == typeof(Queryable) ||
 						m.Method.DeclaringType == typeof(Enumerable))
 					{
-						// A nested query inside a projection is evaluated per row: it is partially
-						// evaluated, then compiled and run by Convert<T>, so the object holds
-						// results rather than a query.
+						// A nested query inside a projection is evaluated per row: quoting it
+						// closes over the row's values, which are partially evaluated, then it is
+						// compiled and run by Convert<T>, so the object holds a query over that
+						// row's values.
 						if (m.Type.Name == "IQueryable`1")
 						{
 							MethodInfo asQueryableGeneric =
 								convert.MakeGenericMethod(new Type[] { m.Type });
 
 							return Expression.Convert(
-								Expression.Call(partialEval, base.VisitMethodCall(m)),
+								Expression.Call(partialEval, Expression.Property(Expression.Quote(Expression.Lambda(base.VisitMethodCall(m))), "Body")),
 								m.Type,
 								asQueryableGeneric);
 						}
@@ -3294,7 +3351,7 @@ namespace LinqToSql
 
 			private int GetFieldPosition(MemberExpression m)
 			{
-				return GetFieldPosition(GetAccessedType(m).GUID + m.ToString());
+				return GetFieldPosition(GetTypeGuid(GetAccessedType(m)) + m.ToString());
 			}
 
 			/// <summary>
@@ -3532,11 +3589,8 @@ namespace LinqToSql
 
 			protected override Expression VisitConstant(ConstantExpression c)
 			{
-				if (c.Value == null)
-				{
-					parameters.Insert(0, "NULL");
-				}
-				else
+				// A null constant is written into the SQL as NULL, so no value is bound for it.
+				if (c.Value != null)
 				{
 					switch (Type.GetTypeCode(c.Value.GetType()))
 					{

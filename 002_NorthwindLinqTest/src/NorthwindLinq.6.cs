@@ -74,8 +74,9 @@ namespace NorthwindLinqTest
                         .First()
                 };
 
+            // The dictionary lookup has no SQL form, so the outer Select runs in memory.
             var results =
-                joinedQuery
+                joinedQuery.AsEnumerable()
                     .Select(info => new
                     {
                         CustomerID = info.CustomerID,

@@ -1,0 +1,100 @@
+using System.Data.Common;
+using System.Linq;
+using LinqToSql;
+using Xunit;
+
+namespace NorthwindLinqTest.Tests
+{
+	/// <summary>
+	/// Queries built as the form builds them, over the shipped Northwind database.
+	/// </summary>
+	public class LibraryTests
+	{
+		private readonly IQueryable<Customer> customers;
+		private readonly IQueryable<Order> orders;
+
+		public LibraryTests()
+		{
+			DbConnection connection = DbProviderFactories.GetFactory("Mono.Data.Sqlite").CreateConnection();
+			connection.ConnectionString = "Data Source=|DataDirectory|Northwind.db";
+			QueryProvider provider = new SqlQueryProvider(connection, new SQLiteSyntaxHelper());
+
+			customers = new Query<Customer>(provider);
+			orders = new Query<Order>(provider);
+		}
+
+		[Fact]
+		public void QueryReturnsTheRowsOfTheDatabase()
+		{
+			string country = "UK";
+
+			var ukOrders =
+				from c in customers
+				join o in orders on c.CustomerID equals o.CustomerID
+				where c.Country == country
+				orderby o.OrderDate
+				select new { c.ContactName, o.OrderID };
+			Assert.Equal(new[] { 10289, 10355, 10943, 10953, 11016 }, ukOrders.ToList().Select(row => row.OrderID));
+
+			var orderCounts = customers.Where(c => c.Country == country).Select(c => new { c.CustomerID, Count = c.Orders.Count() });
+			Assert.Equal(new[] { "AROUT 3", "BSBEV 2" }, orderCounts.ToList().Select(row => row.CustomerID + " " + row.Count));
+
+			// The cached SQL is run again with the variable's new value.
+			country = "Brazil";
+			Assert.Equal(new[] { "COMMI 1", "RICAR 1" }, orderCounts.ToList().Select(row => row.CustomerID + " " + row.Count));
+		}
+
+		[Fact]
+		public void SqlTextTakesValuesAsParameters()
+		{
+			string city = "London";
+
+			string sql = SqlExpressionParser.TranslateExpression(
+				customers.Where(c => c.City == city).Select(c => c.ContactName).Expression, new SQLiteSyntaxHelper());
+
+			Assert.Contains("WHERE (t0.City = @p0)", sql);
+			Assert.DoesNotContain("London", sql);
+		}
+
+		[Fact]
+		public void JoinedTablesGetTheirOwnAliases()
+		{
+			string sql = SqlExpressionParser.TranslateExpression(
+				customers.Join(orders, c => c.CustomerID, o => o.CustomerID, (c, o) => new { c.City, o.OrderID }).Expression,
+				new SQLiteSyntaxHelper());
+
+			Assert.Contains("SELECT  t1.City, t2.OrderID", sql);
+			Assert.Contains("ON t1.CustomerID = t2.CustomerID", sql);
+		}
+
+		[Fact]
+		public void EachDialectGetsItsOwnSql()
+		{
+			string prefix = "Ge";
+			System.Linq.Expressions.Expression query = customers.Where(c => c.Country.Substring(0, 2) == prefix).Expression;
+
+			Assert.Contains("(SUBSTR(t0.Country, @p2 + 1, @p1) = @p0)", SqlExpressionParser.TranslateExpression(query, new SQLiteSyntaxHelper()));
+			Assert.Contains("(Mid(t0.Country, @p2 + 1, @p1) = @p0)", SqlExpressionParser.TranslateExpression(query, new AccessSyntaxHelper()));
+		}
+
+		[Fact]
+		public void DumpGoesAsDeepAsAsked()
+		{
+			var ukCustomers =
+				from c in customers
+				where c.Country == "UK"
+				select new { c.CustomerID, OrderIDs = from o in orders where o.CustomerID == c.CustomerID select o.OrderID };
+
+			Assert.Equal(
+				new[] { "CustomerID=AROUT    OrderIDs=...", "CustomerID=BSBEV    OrderIDs=..." },
+				Output.Lines(Output.Of(() => ObjectDumper.Write(ukCustomers))));
+			Assert.Equal(
+				new[]
+				{
+					"CustomerID=AROUT    OrderIDs=...", "OrderIDs:", "    10355", "    10953", "    11016",
+					"CustomerID=BSBEV    OrderIDs=...", "OrderIDs:", "    10289", "    10943"
+				},
+				Output.Lines(Output.Of(() => ObjectDumper.Write(ukCustomers, 1))));
+		}
+	}
+}
