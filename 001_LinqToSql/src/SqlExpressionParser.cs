@@ -3190,7 +3190,7 @@ namespace LinqToSql
 				int fieldPosition =
 					GetFieldPosition(isDateTimeMember ? column : m);
 
-				if (!isDateTimeMember && GetAccessedType(memberStack[memberStack.Count - 1]) == selector.Parameters[0].Type)
+				if (!isDateTimeMember && GetAccessedType(column) == selector.Parameters[0].Type)
 				{
 					return GetFieldReader(m, fieldPosition);
 				}
