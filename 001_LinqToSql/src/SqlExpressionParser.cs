@@ -30,6 +30,9 @@ namespace LinqToSql
 		private SetOperationHandler setOperationHandler;
 		private readonly SqlSyntaxHelper syntaxHelper;
 
+		// A subquery met while a lambda is reduced continues from that lambda's numbering.
+		private int? parameterBaseIndex;
+
 		/// <summary>
 		/// The root starts at -1, so its handlers, created at indentLevel + 1, sit at level 0 with
 		/// alias t0 and no indentation.
@@ -326,9 +329,9 @@ namespace LinqToSql
 		{
 			if (whereHandler == null)
 			{
-				// A nested statement continues numbering from its enclosing statement, so
-				// placeholders stay unique in the combined SQL.
-				int parameterCount = outerStatement == null ? 0 : outerStatement.ParameterCount;
+				// The criteria continue numbering after this statement's select list, or after its
+				// enclosing statement, so placeholders stay unique in the combined SQL.
+				int parameterCount = ParameterCount;
 				whereHandler =
 					WhereHandler.GetWhereHandler(this, indentLevel + 1, m, parameterCount);
 
@@ -591,6 +594,16 @@ namespace LinqToSql
 					return whereHandler.ParameterCount;
 				}
 
+				if (selectHandler != null)
+				{
+					return selectHandler.ParameterCount;
+				}
+
+				if (parameterBaseIndex.HasValue)
+				{
+					return parameterBaseIndex.Value;
+				}
+
 				if (outerStatement != null)
 				{
 					return outerStatement.ParameterCount;
@@ -754,7 +767,7 @@ namespace LinqToSql
 				// placeholders become this level's alias.
 				returnType = selector.Type.GetGenericArguments()[1];
 				tableType = selector.Parameters[0].Type;
-				lambdaHandler = new LambdaExpressionHandler(indentLevel, selector, outerStatement);
+				lambdaHandler = new LambdaExpressionHandler(indentLevel, selector, outerStatement.ParameterCount, outerStatement);
 				selectorExpression = (lambdaHandler.GetExpressionAsString(true)).ToString();
 			}
 
@@ -952,6 +965,8 @@ namespace LinqToSql
 			}
 
 			public LambdaExpression Selector { get { return this.selector; } }
+
+			public int ParameterCount { get { return this.lambdaHandler.ParameterCount; } }
 		}
 
 		private class WhereHandler
@@ -1884,6 +1899,7 @@ namespace LinqToSql
 						terms.Push(
 							Expression.Constant(
 								new BoxedConstant(GetTableName(c.Value.GetType().GetGenericArguments()[0]))));
+						return;
 					}
 					else if (c.Value.GetType() == typeof(BoxedConstant))
 					{
@@ -1965,7 +1981,7 @@ namespace LinqToSql
 							break;
 					}
 				}
-				else if (m.Method.DeclaringType == typeof(object))
+				else if (m.Method.GetBaseDefinition().DeclaringType == typeof(object))
 				{
 					if (m.Object != null)
 					{
@@ -1989,6 +2005,8 @@ namespace LinqToSql
 
 			private void GetQueryableMethodCall(MethodCallExpression m)
 			{
+				int parameterBaseIndex = parameterCount;
+
 				for (int i = 0; i < m.Arguments.Count; i++)
 				{
 					GetUnaryOperand();
@@ -2004,6 +2022,9 @@ namespace LinqToSql
 						new BoxedConstant(m.Method.Name)));
 					return;
 				}
+
+				// The subquery numbers the values of its arguments itself.
+				parameterCount = parameterBaseIndex;
 
 				if (IsAggregateMethod(m))
 				{
@@ -2067,7 +2088,8 @@ namespace LinqToSql
 
 			private void GetDateValueCall(MethodCallExpression m)
 			{
-				GetOperandValue();
+				// The date part name is read from the call below and binds no value.
+				terms.Pop();
 
 				GetOperandValue();
 
@@ -2106,6 +2128,7 @@ namespace LinqToSql
 			{
 				SqlExpressionParser sqlParser =
 					new SqlExpressionParser(indentLevel, outerStatement, AggregateType.None, this.outerStatement.syntaxHelper);
+				sqlParser.parameterBaseIndex = parameterCount;
 
 				BinaryExpression correlation = null;
 				Type correlationType = null;
@@ -2145,6 +2168,7 @@ namespace LinqToSql
 			{
 				SqlExpressionParser sqlParser =
 					new SqlExpressionParser(indentLevel, outerStatement, AggregateType.Count, this.outerStatement.syntaxHelper);
+				sqlParser.parameterBaseIndex = parameterCount;
 
 				BinaryExpression correlation = null;
 				MethodCallExpression correlatedQuery = null;
@@ -2221,6 +2245,7 @@ namespace LinqToSql
 			{
 				SqlExpressionParser sqlParser =
 					new SqlExpressionParser(indentLevel, outerStatement, AggregateType.Count, this.outerStatement.syntaxHelper);
+				sqlParser.parameterBaseIndex = parameterCount;
 
 				LambdaExpression condition =
 					GetLambdaExpression(m.Arguments[1]);
@@ -2293,6 +2318,7 @@ namespace LinqToSql
 
 				SqlExpressionParser sqlParser =
 					new SqlExpressionParser(indentLevel + 1, this.outerStatement, GetAggregateTypeFromName(method.Method.Name), this.outerStatement.syntaxHelper);
+				sqlParser.parameterBaseIndex = parameterCount;
 
 				sqlParser.Translate(getCount);
 				parameterCount = sqlParser.ParameterCount;
@@ -2341,6 +2367,7 @@ namespace LinqToSql
 
 				SqlExpressionParser sqlParser =
 					new SqlExpressionParser(indentLevel + 1, this.outerStatement, GetAggregateTypeFromName(method.Method.Name), this.outerStatement.syntaxHelper);
+				sqlParser.parameterBaseIndex = parameterCount;
 
 				sqlParser.Translate(getAggregate);
 				parameterCount = sqlParser.ParameterCount;
@@ -2401,6 +2428,7 @@ namespace LinqToSql
 
 				SqlExpressionParser sqlParser =
 					new SqlExpressionParser(indentLevel + 2, this.outerStatement, AggregateType.None, this.outerStatement.syntaxHelper);
+				sqlParser.parameterBaseIndex = parameterCount;
 
 				sqlParser.Translate(getAggregate);
 				parameterCount = sqlParser.ParameterCount;

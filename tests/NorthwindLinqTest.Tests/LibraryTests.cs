@@ -1,5 +1,6 @@
 using System.Data.Common;
 using System.Linq;
+using System.Reflection;
 using LinqToSql;
 using Xunit;
 
@@ -75,6 +76,64 @@ namespace NorthwindLinqTest.Tests
 
 			Assert.Contains("(SUBSTR(t0.Country, @p2 + 1, @p1) = @p0)", SqlExpressionParser.TranslateExpression(query, new SQLiteSyntaxHelper()));
 			Assert.Contains("(Mid(t0.Country, @p2 + 1, @p1) = @p0)", SqlExpressionParser.TranslateExpression(query, new AccessSyntaxHelper()));
+		}
+
+		[Fact]
+		public void ValuesOfAProjectionRunInMemoryKeepTheFilterValueBound()
+		{
+			string country = "Germany";
+			string city = "London";
+			string who = "Stanley Kubrick";
+
+			Assert.Equal(new[] { "Ber", "Man" }, customers.Where(c => c.Country == country).Select(c => c.City.Substring(0, 3)).ToList());
+			Assert.Equal(
+				new[] { "Sales Representative Maria Anders", "Sales Representative Hanna Moos" },
+				customers.Where(c => c.Country == country).Select(c => c.ContactTitle + " " + c.ContactName).ToList());
+
+			var orderLines =
+				from c in customers
+				join o in orders on c.CustomerID equals o.CustomerID
+				where c.City == city
+				select c.ContactName + ":" + o.OrderID.ToString();
+			Assert.Equal(
+				new[] { "Thomas Hardy:10355", "Thomas Hardy:10953", "Thomas Hardy:11016", "Victoria Ashworth:10289", "Victoria Ashworth:10943" },
+				orderLines.ToList().OrderBy(line => line));
+
+			using (NorthwindLinq form = new NorthwindLinq())
+			{
+				IQueryable<FavouriteDVD> favouriteDVDs = (IQueryable<FavouriteDVD>)typeof(NorthwindLinq)
+					.GetField("favouriteDVDs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+				Assert.Equal(
+					new[] { "ALFKI Paths", "BLAUS A Clo" },
+					favouriteDVDs.Where(d => d.Director == who).Select(d => new { d.CustomerID, Title = d.DVDTitle.Substring(0, 5) })
+						.ToList().Select(row => row.CustomerID + " " + row.Title));
+			}
+		}
+
+		[Fact]
+		public void DatePartBindsNoValue()
+		{
+			string cid = "BLAUS";
+			int year = 1998;
+
+			IQueryable<int> query = orders.Where(o => o.CustomerID == cid && o.OrderDate.Value.Year == year).Select(o => o.OrderID);
+
+			Assert.Equal(new[] { 10956, 11058 }, query.ToList());
+			Assert.Contains("(t0.CustomerID = @p1)", SqlExpressionParser.TranslateExpression(query.Expression, new SQLiteSyntaxHelper()));
+		}
+
+		[Fact]
+		public void SubqueryInAFilterContinuesTheNumbering()
+		{
+			string country = "Germany";
+			int minOrders = 1;
+
+			IQueryable<string> oneWhere = customers.Where(c => c.Country == country && c.Orders.Count() >= minOrders).Select(c => c.CustomerID);
+			IQueryable<string> twoWheres = customers.Where(c => c.Country == country).Where(c => c.Orders.Count() >= minOrders).Select(c => c.CustomerID);
+
+			Assert.Equal(new[] { "ALFKI", "BLAUS" }, oneWhere.ToList());
+			Assert.Equal(new[] { "ALFKI", "BLAUS" }, twoWheres.ToList());
+			Assert.Contains("(t0.Country = @p1)", SqlExpressionParser.TranslateExpression(oneWhere.Expression, new SQLiteSyntaxHelper()));
 		}
 
 		[Fact]
