@@ -31,7 +31,7 @@ namespace LinqToSql
 		private readonly SqlSyntaxHelper syntaxHelper;
 
 		// A subquery met while a lambda is reduced continues from that lambda's numbering.
-		private int? parameterBaseIndex;
+		private readonly int? parameterBaseIndex;
 
 		/// <summary>
 		/// The root starts at -1, so its handlers, created at indentLevel + 1, sit at level 0 with
@@ -65,12 +65,14 @@ namespace LinqToSql
 			int indentLevel,
 			SqlExpressionParser outerStatement,
 			AggregateType aggregateType,
-			SqlSyntaxHelper syntaxHelper)
+			SqlSyntaxHelper syntaxHelper,
+			int? parameterBaseIndex = null)
 		{
 			this.indentLevel = indentLevel;
 			this.outerStatement = outerStatement;
 			this.aggregateType = aggregateType;
 			this.syntaxHelper = syntaxHelper;
+			this.parameterBaseIndex = parameterBaseIndex;
 		}
 
 		public static string TranslateExpression(Expression expression, SqlSyntaxHelper syntaxHelper)
@@ -2127,8 +2129,7 @@ namespace LinqToSql
 			private void GetQueryableCall(MethodCallExpression m)
 			{
 				SqlExpressionParser sqlParser =
-					new SqlExpressionParser(indentLevel, outerStatement, AggregateType.None, this.outerStatement.syntaxHelper);
-				sqlParser.parameterBaseIndex = parameterCount;
+					new SqlExpressionParser(indentLevel, outerStatement, AggregateType.None, this.outerStatement.syntaxHelper, parameterCount);
 
 				BinaryExpression correlation = null;
 				Type correlationType = null;
@@ -2167,8 +2168,7 @@ namespace LinqToSql
 			private void GetAnyCall(MethodCallExpression m)
 			{
 				SqlExpressionParser sqlParser =
-					new SqlExpressionParser(indentLevel, outerStatement, AggregateType.Count, this.outerStatement.syntaxHelper);
-				sqlParser.parameterBaseIndex = parameterCount;
+					new SqlExpressionParser(indentLevel, outerStatement, AggregateType.Count, this.outerStatement.syntaxHelper, parameterCount);
 
 				BinaryExpression correlation = null;
 				MethodCallExpression correlatedQuery = null;
@@ -2244,8 +2244,7 @@ namespace LinqToSql
 			private void GetAllCall(MethodCallExpression m)
 			{
 				SqlExpressionParser sqlParser =
-					new SqlExpressionParser(indentLevel, outerStatement, AggregateType.Count, this.outerStatement.syntaxHelper);
-				sqlParser.parameterBaseIndex = parameterCount;
+					new SqlExpressionParser(indentLevel, outerStatement, AggregateType.Count, this.outerStatement.syntaxHelper, parameterCount);
 
 				LambdaExpression condition =
 					GetLambdaExpression(m.Arguments[1]);
@@ -2317,8 +2316,7 @@ namespace LinqToSql
 					QueryableMethodsProvider.GetSelectCall(getCorrelation);
 
 				SqlExpressionParser sqlParser =
-					new SqlExpressionParser(indentLevel + 1, this.outerStatement, GetAggregateTypeFromName(method.Method.Name), this.outerStatement.syntaxHelper);
-				sqlParser.parameterBaseIndex = parameterCount;
+					new SqlExpressionParser(indentLevel + 1, this.outerStatement, GetAggregateTypeFromName(method.Method.Name), this.outerStatement.syntaxHelper, parameterCount);
 
 				sqlParser.Translate(getCount);
 				parameterCount = sqlParser.ParameterCount;
@@ -2366,8 +2364,7 @@ namespace LinqToSql
 					QueryableMethodsProvider.GetSelectCall(getCorrelation, aggregateSelectProjection);
 
 				SqlExpressionParser sqlParser =
-					new SqlExpressionParser(indentLevel + 1, this.outerStatement, GetAggregateTypeFromName(method.Method.Name), this.outerStatement.syntaxHelper);
-				sqlParser.parameterBaseIndex = parameterCount;
+					new SqlExpressionParser(indentLevel + 1, this.outerStatement, GetAggregateTypeFromName(method.Method.Name), this.outerStatement.syntaxHelper, parameterCount);
 
 				sqlParser.Translate(getAggregate);
 				parameterCount = sqlParser.ParameterCount;
@@ -2427,8 +2424,7 @@ namespace LinqToSql
 					QueryableMethodsProvider.GetSelectCall(getCorrelation, aggregateSelectProjection);
 
 				SqlExpressionParser sqlParser =
-					new SqlExpressionParser(indentLevel + 2, this.outerStatement, AggregateType.None, this.outerStatement.syntaxHelper);
-				sqlParser.parameterBaseIndex = parameterCount;
+					new SqlExpressionParser(indentLevel + 2, this.outerStatement, AggregateType.None, this.outerStatement.syntaxHelper, parameterCount);
 
 				sqlParser.Translate(getAggregate);
 				parameterCount = sqlParser.ParameterCount;
