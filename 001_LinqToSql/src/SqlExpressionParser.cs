@@ -55,6 +55,9 @@ namespace LinqToSql
 		private readonly Stack<MethodCallExpression> optimizableQueryableMethods =
 			new Stack<MethodCallExpression>();
 
+		// The partially evaluated tree this statement was translated from.
+		private Expression translatedExpression;
+
 		private readonly Dictionary<Guid, Type> typesFromGroupBy =
 			new Dictionary<Guid, Type>();
 
@@ -91,7 +94,8 @@ namespace LinqToSql
 		{
 			// The key is built from the tree before partial evaluation. Captured variables
 			// therefore appear as member accesses, and queries differing only in their values
-			// share one SQL text. Executor collects those values on each execution.
+			// share one SQL text. Executor collects those values on each execution, and Execute
+			// takes the calls replayed in memory and the projection from that execution's tree.
 			string key = GetTypeGuid(syntaxHelper.GetType()) + expression.ToString();
 			if (parserCache.ContainsKey(key))
 			{
@@ -115,14 +119,19 @@ namespace LinqToSql
 					typeof(ConstantEnumerable<>).MakeGenericType(expression.Type));
 			}
 
+			Expression evaluatedExpression = Evaluator.PartialEval(expression);
+			Dictionary<Expression, Expression> nodesOfThisRun = GetNodesOfThisRun(evaluatedExpression);
 			LambdaExpression selector =
-				selectHandler.Selector;
+				(LambdaExpression)nodesOfThisRun[selectHandler.Selector];
+			MethodCallExpression[] replayedMethods =
+				queryableMethods.Select(m => (MethodCallExpression)nodesOfThisRun[m]).ToArray();
 			Type executorType =
 				typeof(Executor<>).MakeGenericType(selector.Body.Type);
-			// Executor collects the parameter values from the partially evaluated tree. The binder
-			// maps each row through the selector of this statement's select handler.
+			// Executor collects the parameter values from the partially evaluated tree, passing over
+			// the calls replayed in memory. The binder maps each row through this run's selector of
+			// this statement's select handler.
 			object executor =
-				Activator.CreateInstance(executorType, connection, this, Evaluator.PartialEval(expression), Binder.GetBinder(selector));
+				Activator.CreateInstance(executorType, connection, this, evaluatedExpression, Binder.GetBinder(selector), replayedMethods);
 
 			if (queryableMethods.Count == 0)
 			{
@@ -130,9 +139,49 @@ namespace LinqToSql
 			}
 
 			object result =
-				ExecuteQueryableMethod(executor, new Stack<MethodCallExpression>(this.queryableMethods), selector.Body.Type);
+				ExecuteQueryableMethod(executor, new Stack<MethodCallExpression>(replayedMethods), selector.Body.Type);
 
 			return result;
+		}
+
+		/// <summary>
+		/// A cached statement keeps the calls and lambdas of the tree it was translated from, with
+		/// that run's values. This run's tree holds its own at the same places.
+		/// </summary>
+		private Dictionary<Expression, Expression> GetNodesOfThisRun(Expression evaluatedExpression)
+		{
+			// A selector built for the statement, not taken from a call, is used as it is.
+			Dictionary<Expression, Expression> nodesOfThisRun = new Dictionary<Expression, Expression>();
+			nodesOfThisRun[selectHandler.Selector] = selectHandler.Selector;
+			MapNodesOfThisRun(translatedExpression, evaluatedExpression, nodesOfThisRun);
+
+			// A join's result selector is rewritten over one row type, and so is this run's.
+			if (joinHandler != null && selectHandler.Selector == joinHandler.Selector)
+			{
+				nodesOfThisRun[selectHandler.Selector] =
+					new MakeSelector((LambdaExpression)nodesOfThisRun[joinHandler.ResultSelector]).Selector;
+			}
+
+			return nodesOfThisRun;
+		}
+
+		private static void MapNodesOfThisRun(Expression translated, Expression current, Dictionary<Expression, Expression> nodesOfThisRun)
+		{
+			translated = StripQuotes(translated);
+			current = StripQuotes(current);
+			nodesOfThisRun[translated] = current;
+
+			if (translated.NodeType == ExpressionType.Lambda)
+			{
+				MapNodesOfThisRun(((LambdaExpression)translated).Body, ((LambdaExpression)current).Body, nodesOfThisRun);
+			}
+			else if (translated.NodeType == ExpressionType.Call)
+			{
+				for (int i = 0; i < ((MethodCallExpression)translated).Arguments.Count; i++)
+				{
+					MapNodesOfThisRun(((MethodCallExpression)translated).Arguments[i], ((MethodCallExpression)current).Arguments[i], nodesOfThisRun);
+				}
+			}
 		}
 
 		private object ExecuteQueryableMethod(object executor, Stack<MethodCallExpression> queryableMethods, Type executorSourceType)
@@ -214,7 +263,8 @@ namespace LinqToSql
 				return sb.ToString();
 			}
 
-			Visit(Evaluator.PartialEval(expression));
+			translatedExpression = Evaluator.PartialEval(expression);
+			Visit(translatedExpression);
 
 			EmitSelectStatement();
 
@@ -1052,6 +1102,9 @@ namespace LinqToSql
 			private readonly LambdaExpression selector;
 			public LambdaExpression Selector { get { return this.selector; } }
 
+			private readonly LambdaExpression resultSelector;
+			public LambdaExpression ResultSelector { get { return this.resultSelector; } }
+
 			private readonly LambdaExpressionHandler leftKeySelector;
 			private readonly LambdaExpressionHandler rightKeySelector;
 
@@ -1067,9 +1120,10 @@ namespace LinqToSql
 
 				// Queryable.Join arguments are outer source, inner source, outer key, inner key
 				// and result selector, in that order.
+				this.resultSelector =
+					SqlExpressionParser.GetLambdaExpression(expression.Arguments[4]);
 				this.selector =
-					new MakeSelector(
-						SqlExpressionParser.GetLambdaExpression(expression.Arguments[4])).Selector;
+					new MakeSelector(this.resultSelector).Selector;
 
 				// The two sub-statements are translated only to learn their table names and row
 				// types; their SQL is not emitted.
@@ -3520,11 +3574,13 @@ namespace LinqToSql
 			private readonly Func<DbDataReader, T> binder;
 			private readonly List<object> parameters =
 				new List<object>();
+			private readonly MethodCallExpression[] replayedMethods;
 
 			private List<T> result;
 
-			public Executor(DbConnection connection, SqlExpressionParser sqlExpressionParser, Expression expression, Delegate binder)
+			public Executor(DbConnection connection, SqlExpressionParser sqlExpressionParser, Expression expression, Delegate binder, MethodCallExpression[] replayedMethods)
 			{
+				this.replayedMethods = replayedMethods;
 				Visit(expression);
 
 				this.cachedConnection = connection;
@@ -3609,6 +3665,22 @@ namespace LinqToSql
 
 					cmd.Parameters.Add(parameter);
 				}
+			}
+
+			/// <summary>
+			/// A call replayed in memory holds its own values, so only its source is searched for
+			/// values of the SQL.
+			/// </summary>
+			protected override Expression VisitMethodCall(MethodCallExpression m)
+			{
+				if (replayedMethods.Contains(m))
+				{
+					Visit(m.Arguments[0]);
+
+					return m;
+				}
+
+				return base.VisitMethodCall(m);
 			}
 
 			protected override Expression VisitConstant(ConstantExpression c)

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using System.Reflection;
@@ -134,6 +136,32 @@ namespace NorthwindLinqTest.Tests
 			Assert.Equal(new[] { "ALFKI", "BLAUS" }, oneWhere.ToList());
 			Assert.Equal(new[] { "ALFKI", "BLAUS" }, twoWheres.ToList());
 			Assert.Contains("(t0.Country = @p1)", SqlExpressionParser.TranslateExpression(oneWhere.Expression, new SQLiteSyntaxHelper()));
+		}
+
+		[Fact]
+		public void ValuesOfCallsReplayedInMemoryLeaveTheFilterValueBound()
+		{
+			string country = "Germany";
+
+			Assert.Equal(new[] { "Berlin" }, customers.Where(c => c.Country == country).Select(c => c.City).Take(1).ToList());
+		}
+
+		[Fact]
+		public void ACachedQueryRunsInMemoryWithTheValuesOfEachRun()
+		{
+			Func<string, string> firstInCity = city => customers.First(c => c.City == city).CustomerID;
+			Func<int, List<string>> germanCityPrefixes =
+				length => customers.Where(c => c.Country == "Germany").Select(c => c.City.Substring(0, length)).ToList();
+			Func<int, string> firstOrderCityPrefix =
+				length => customers.Join(orders, c => c.CustomerID, o => o.CustomerID, (c, o) => new { o.OrderID, Prefix = c.City.Substring(0, length) })
+					.ToList().First(row => row.OrderID == 10643).Prefix;
+
+			Assert.Equal("AROUT", firstInCity("London"));
+			Assert.Equal("ALFKI", firstInCity("Berlin"));
+			Assert.Equal(new[] { "Be", "Ma" }, germanCityPrefixes(2));
+			Assert.Equal(new[] { "Berl", "Mann" }, germanCityPrefixes(4));
+			Assert.Equal("Be", firstOrderCityPrefix(2));
+			Assert.Equal("Berl", firstOrderCityPrefix(4));
 		}
 
 		[Fact]
