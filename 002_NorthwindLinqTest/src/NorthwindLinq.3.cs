@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Windows.Forms;
@@ -10,9 +11,8 @@ namespace NorthwindLinqTest
 	{
 		public void Test6()
 		{
-			// DateTime.Parse uses the current culture, so "4/1/1998" reads as April 1 under US
-			// settings but January 4 under day-first cultures.
-			var cutoffDate = DateTime.Parse("4/1/1998");
+			// The invariant culture reads "4/1/1998" as April 1, also under day-first cultures.
+			var cutoffDate = DateTime.Parse("4/1/1998", CultureInfo.InvariantCulture);
 
 			var query = from c in customers
 						orderby c.ContactName
