@@ -111,12 +111,15 @@ namespace LinqToSql
 
 		private object Execute(DbConnection connection, Expression expression)
 		{
-			// A constant source was not translated, so it yields an empty sequence of the
-			// constant's type.
+			// A constant source was not translated, so a table alone is read through a select of
+			// its rows.
 			if (expression.NodeType == ExpressionType.Constant)
 			{
-				return Activator.CreateInstance(
-					typeof(ConstantEnumerable<>).MakeGenericType(expression.Type));
+				ParameterExpression row = Expression.Parameter(expression.Type.GetGenericArguments()[0], "row");
+				Expression selectAll = Expression.Call(
+					typeof(Queryable), "Select", new[] { row.Type, row.Type }, expression, Expression.Quote(Expression.Lambda(row, row)));
+
+				return ExecuteExpression(connection, selectAll, syntaxHelper);
 			}
 
 			Expression evaluatedExpression = Evaluator.PartialEval(expression);
@@ -204,8 +207,8 @@ namespace LinqToSql
 
 		private static Delegate GetQueryableExecutor(Type executorSourceType, MethodCallExpression queryableMethod)
 		{
-			// Argument 0 is replaced by a parameter of IQueryable<executorSourceType>. The other
-			// arguments, such as quoted lambdas, are reused unchanged.
+			// Argument 0 is replaced by a parameter of the type the call declares, so ThenBy gets
+			// its IOrderedQueryable. The other arguments, such as quoted lambdas, are reused unchanged.
 			Expression[] methodArguments =
 				queryableMethod.Arguments.Where(
 					(arg, index) => {
@@ -224,7 +227,7 @@ namespace LinqToSql
 				return queryableExecutorCache[key];
 			}
 
-			Type queryableType = QueryableMethodsProvider.GetQueryableType(executorSourceType);
+			Type queryableType = queryableMethod.Method.GetParameters()[0].ParameterType;
 
 			Expression[] arguments = new Expression[methodArguments.Length + 1];
 			ParameterExpression queryableParameter =
@@ -282,6 +285,14 @@ namespace LinqToSql
 		{
 			if (m.Method.DeclaringType == typeof(Queryable) || m.Method.DeclaringType == typeof(Enumerable))
 			{
+				// A set operation is emitted alone, so the calls over it are replayed in memory.
+				if (!IsSetOperation(m) && IsOverSetOperation(m.Arguments[0]))
+				{
+					queryableMethods.Enqueue(m);
+					Visit(m.Arguments[0]);
+					return m;
+				}
+
 				switch (m.Method.Name)
 				{
 					case "Select":
@@ -335,6 +346,7 @@ namespace LinqToSql
 						if (m.Arguments.Count != 2)
 						{
 							queryableMethods.Enqueue(m);
+							Visit(m.Arguments[0]);
 							break;
 						}
 						// The handler visits both sources itself.
@@ -407,8 +419,6 @@ namespace LinqToSql
 				orderByHandlers.Push(orderByHandler);
 				return true;
 			}
-
-			queryableMethods.Enqueue(m);
 
 			return false;
 		}
@@ -600,7 +610,8 @@ namespace LinqToSql
 
 		/// <summary>
 		/// Priority is the set operation, then Where, then the OrderBy on top, then the first
-		/// generic argument of the first queued call. Null means nothing identifies the row type.
+		/// generic argument of the last queued call, the one over the table. Null means nothing
+		/// identifies the row type.
 		/// </summary>
 		private Type GetReturnType()
 		{
@@ -621,7 +632,7 @@ namespace LinqToSql
 
 			if (queryableMethods.Count != 0)
 			{
-				return queryableMethods.Peek().Method.GetGenericArguments()[0];
+				return queryableMethods.Last().Method.GetGenericArguments()[0];
 			}
 
 			return null;
@@ -693,6 +704,36 @@ namespace LinqToSql
 			}
 
 			return isGrouping;
+		}
+
+		/// <summary>
+		/// Follows the sources through Arguments[0] down to the table.
+		/// </summary>
+		private static bool IsOverSetOperation(Expression source)
+		{
+			for (MethodCallExpression m = source as MethodCallExpression; m != null; m = m.Arguments[0] as MethodCallExpression)
+			{
+				if (IsSetOperation(m))
+				{
+					return true;
+				}
+			}
+
+			return false;
+		}
+
+		private static bool IsSetOperation(MethodCallExpression m)
+		{
+			switch (m.Method.Name)
+			{
+				case "Concat":
+				case "Except":
+				case "Intersect":
+				case "Union":
+					return true;
+				default:
+					return false;
+			}
 		}
 
 		private static bool IsAggregateMethod(MethodCallExpression m)
@@ -1458,7 +1499,7 @@ namespace LinqToSql
 
 			private static MethodCallExpression GetSourceExpression(Type sourceType, int source)
 			{
-				return QueryableMethodsProvider.GetSelectCall(sourceType.GetGenericArguments()[source]);
+				return QueryableMethodsProvider.GetSelectCall(sourceType.GetGenericArguments()[0]);
 			}
 
 			public static SetOperationHandler GetSetOperationHandler(
@@ -1781,7 +1822,7 @@ namespace LinqToSql
 						return;
 
 					case ExpressionType.Divide:
-						GetBinaryOperation(@" \ ");
+						GetBinaryOperation(" / ");
 						return;
 
 					case ExpressionType.Modulo:
@@ -3611,32 +3652,38 @@ namespace LinqToSql
 				result = new List<T>();
 
 				// The supplied connection must implement ICloneable. A clone is opened and closed
-				// here, leaving the caller's connection as it was.
+				// here, also when the query or the binding throws, leaving the caller's connection
+				// as it was.
 				DbConnection connection = GetConnection();
 
 				connection.Open();
 
-				DbCommand cmd = connection.CreateCommand();
-				cmd.CommandText = sqlExpressionParser.GetSQLStatement();
-
-				PopulateParameters(cmd);
-
-				DbDataReader reader = cmd.ExecuteReader();
-
-				if (!reader.HasRows)
+				try
 				{
+					DbCommand cmd = connection.CreateCommand();
+					cmd.CommandText = sqlExpressionParser.GetSQLStatement();
+
+					PopulateParameters(cmd);
+
+					DbDataReader reader = cmd.ExecuteReader();
+
+					if (!reader.HasRows)
+					{
+						reader.Close();
+						return;
+					}
+
+					while (reader.Read())
+					{
+						result.Add(binder(reader));
+					}
+
 					reader.Close();
-					connection.Close();
-					return;
 				}
-
-				while (reader.Read())
+				finally
 				{
-					result.Add(binder(reader));
+					connection.Close();
 				}
-
-				reader.Close();
-				connection.Close();
 			}
 
 			private DbConnection GetConnection()

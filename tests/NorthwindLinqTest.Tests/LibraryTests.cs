@@ -45,6 +45,9 @@ namespace NorthwindLinqTest.Tests
 			// The cached SQL is run again with the variable's new value.
 			country = "Brazil";
 			Assert.Equal(new[] { "COMMI 1", "RICAR 1" }, orderCounts.ToList().Select(row => row.CustomerID + " " + row.Count));
+
+			Assert.Equal(12, customers.ToList().Count);
+			Assert.Equal(new[] { 10643, 10692 }, orders.Where(o => o.OrderID / 100 == 106).Select(o => o.OrderID).ToList());
 		}
 
 		[Fact]
@@ -162,6 +165,28 @@ namespace NorthwindLinqTest.Tests
 			Assert.Equal(new[] { "Berl", "Mann" }, germanCityPrefixes(4));
 			Assert.Equal("Be", firstOrderCityPrefix(2));
 			Assert.Equal("Berl", firstOrderCityPrefix(4));
+		}
+
+		[Fact]
+		public void SetOperationsKeepTheirOperandsAndTheCallsOverThem()
+		{
+			IQueryable<Customer> uk = customers.Where(c => c.Country == "UK");
+			IQueryable<Customer> brazil = customers.Where(c => c.Country == "Brazil");
+
+			Assert.Equal(12, uk.Union(customers).ToList().Count);
+			Assert.Equal(
+				new[] { "AROUT", "BSBEV", "COMMI", "RICAR" },
+				uk.Union(brazil, EqualityComparer<Customer>.Default).ToList().Select(c => c.CustomerID));
+			Assert.Equal(new[] { "AROUT", "BSBEV" }, uk.Union(brazil).Where(c => c.City == "London").Select(c => c.CustomerID).ToList());
+		}
+
+		[Fact]
+		public void GroupsOfATableAreOrderedInMemory()
+		{
+			IQueryable<string> countries =
+				customers.GroupBy(c => c.Country).OrderByDescending(g => g.Count()).ThenBy(g => g.Key).Select(g => g.Key);
+
+			Assert.Equal(new[] { "USA", "Brazil", "Germany", "UK", "France", "Mexico", "Spain" }, countries.ToList());
 		}
 
 		[Fact]
