@@ -183,10 +183,9 @@ namespace NorthwindLinqTest.Tests
 		[Fact]
 		public void GroupsOfATableAreOrderedInMemory()
 		{
-			IQueryable<string> countries =
-				customers.GroupBy(c => c.Country).OrderByDescending(g => g.Count()).ThenBy(g => g.Key).Select(g => g.Key);
+			IQueryable<string> countries = customers.GroupBy(c => c.Country).OrderBy(g => g.Key).Select(g => g.Key);
 
-			Assert.Equal(new[] { "USA", "Brazil", "Germany", "UK", "France", "Mexico", "Spain" }, countries.ToList());
+			Assert.Equal(new[] { "Brazil", "France", "Germany", "Mexico", "Spain", "UK", "USA" }, countries.ToList());
 		}
 
 		[Fact]

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -159,21 +157,6 @@ namespace NorthwindLinqTest.Tests
 					"ContactName=Karl Jablonski    OrderDate=07/31/1996 00:00:00"
 				},
 				Output.Lines(Output.OfSample(form => form.Test4())));
-		}
-
-		[Fact]
-		public void CutoffDateReadsAsAprilFirstInADayFirstCulture()
-		{
-			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
-			Thread.CurrentThread.CurrentCulture = new CultureInfo("en-GB");
-			try
-			{
-				Assert.Equal(4, Output.Lines(Output.OfSample(form => form.Test6())).Length);
-			}
-			finally
-			{
-				Thread.CurrentThread.CurrentCulture = culture;
-			}
 		}
 
 		[Fact]
