@@ -142,7 +142,7 @@ namespace LinqToSql
 			}
 
 			object result =
-				ExecuteQueryableMethod(executor, new Stack<MethodCallExpression>(replayedMethods), selector.Body.Type);
+				ExecuteQueryableMethod(executor, new Stack<MethodCallExpression>(replayedMethods));
 
 			return result;
 		}
@@ -187,25 +187,23 @@ namespace LinqToSql
 			}
 		}
 
-		private object ExecuteQueryableMethod(object executor, Stack<MethodCallExpression> queryableMethods, Type executorSourceType)
+		private object ExecuteQueryableMethod(object executor, Stack<MethodCallExpression> queryableMethods)
 		{
 			MethodCallExpression queryableMethod = queryableMethods.Pop();
-			Delegate queryableExecutor = GetQueryableExecutor(executorSourceType, queryableMethod);
+			Delegate queryableExecutor = GetQueryableExecutor(queryableMethod);
 			IQueryable executorQueryable = ((IEnumerable)executor).AsQueryable();
 			if (queryableMethods.Count == 0)
 			{
 				return queryableExecutor.DynamicInvoke(executorQueryable);
 			}
 
-			// Each step's element type is the first generic argument of the previous call's result
-			// type. Only the last replayed call may return a non-sequence, such as First.
+			// Only the last replayed call may return a non-sequence, such as First.
 			return ExecuteQueryableMethod(
 				queryableExecutor.DynamicInvoke(executorQueryable),
-				queryableMethods,
-				queryableMethod.Type.GetGenericArguments()[0]);
+				queryableMethods);
 		}
 
-		private static Delegate GetQueryableExecutor(Type executorSourceType, MethodCallExpression queryableMethod)
+		private static Delegate GetQueryableExecutor(MethodCallExpression queryableMethod)
 		{
 			// Argument 0 is replaced by a parameter of the type the call declares, so ThenBy gets
 			// its IOrderedQueryable. The other arguments, such as quoted lambdas, are reused unchanged.
@@ -3775,19 +3773,6 @@ namespace LinqToSql
 				}
 
 				return Visit(c.IfFalse);
-			}
-		}
-
-		private class ConstantEnumerable<T> : IEnumerable<T>
-		{
-			public IEnumerator<T> GetEnumerator()
-			{
-				yield break;
-			}
-
-			IEnumerator IEnumerable.GetEnumerator()
-			{
-				return GetEnumerator();
 			}
 		}
 
