@@ -1549,7 +1549,7 @@ namespace LinqToSql
 			private readonly SqlExpressionParser outerStatement;
 
 			private readonly LambdaExpression lambdaExpression;
-			private readonly Guid lambaExpressionId;
+			private readonly Guid lambdaExpressionId;
 
 			private readonly int indentLevel;
 
@@ -1567,7 +1567,7 @@ namespace LinqToSql
 
 				this.lambdaExpression = new Normalizer().Normalize(lambdaExpression) as LambdaExpression;
 
-				this.lambaExpressionId = GetTypeGuid(this.lambdaExpression.Body.Type);
+				this.lambdaExpressionId = GetTypeGuid(this.lambdaExpression.Body.Type);
 
 				this.parameterCount = parameterBaseIndex;
 				this.outerStatement = outerStatement;
@@ -2497,17 +2497,17 @@ namespace LinqToSql
 						getCorrelation.Arguments[1]).Body as BinaryExpression
 					).Left;
 
-				Type indexerType =
+				Type pairType =
 					typeof(KeyAggregatePair<,>).GetGenericTypeDefinition().MakeGenericType(new Type[] { keyExpression.Type, argument.Body.Type });
 
-				ConstructorInfo indexerConstructor =
-					indexerType.GetConstructor(new Type[] { keyExpression.Type, argument.Body.Type });
+				ConstructorInfo pairConstructor =
+					pairType.GetConstructor(new Type[] { keyExpression.Type, argument.Body.Type });
 
 				NewExpression projection =
 					Expression.New(
-						indexerConstructor,
+						pairConstructor,
 						new Expression[] { keyExpression, call },
-						new PropertyInfo[] { indexerType.GetProperty("Key"), indexerType.GetProperty("Aggregate") }
+						new PropertyInfo[] { pairType.GetProperty("Key"), pairType.GetProperty("Aggregate") }
 					);
 
 				LambdaExpression aggregateSelectProjection =
@@ -2655,7 +2655,7 @@ namespace LinqToSql
 
 					foreach (KeyValuePair<string, string> kvp in newHandler.aliases)
 					{
-						aliases[this.lambaExpressionId + "." + kvp.Key] = kvp.Value;
+						aliases[this.lambdaExpressionId + "." + kvp.Key] = kvp.Value;
 						aliases[kvp.Key] = kvp.Value;
 					}
 				}
@@ -2674,7 +2674,7 @@ namespace LinqToSql
 							memberName = members[i].Name;
 						}
 
-						string memberNameAlias = this.lambaExpressionId + "." + memberName;
+						string memberNameAlias = this.lambdaExpressionId + "." + memberName;
 
 						string memberImplementation = null;
 
@@ -2718,17 +2718,15 @@ namespace LinqToSql
 			}
 
 			/// <summary>
-			/// The out parameters are named in the opposite order to the callers' arguments. The
-			/// right operand was pushed last and is popped first, so the first pop lands in the
-			/// caller's right operand and the second in its left. For a &gt; b the caller gets left
-			/// "a" and right "b".
+			/// The right operand was pushed last and is popped first. For a &gt; b the caller gets
+			/// left "a" and right "b".
 			/// </summary>
-			private void GetBinaryOperands(out string rightOperand, out string leftOperand)
+			private void GetBinaryOperands(out string leftOperand, out string rightOperand)
 			{
-				leftOperand =
+				rightOperand =
 					GetOperandValue();
 
-				rightOperand =
+				leftOperand =
 					GetOperandValue();
 			}
 
@@ -3312,18 +3310,18 @@ namespace LinqToSql
 					return GetFieldReader(m, fieldPosition);
 				}
 
-				Expression readerExpresion =
+				Expression readerExpression =
 					GetFieldReader(memberStack[memberStack.Count - 1], fieldPosition);
 
 				for (int i = memberStack.Count - 2; i >= 0; i--)
 				{
-					readerExpresion =
+					readerExpression =
 						Expression.MakeMemberAccess(
-							readerExpresion,
+							readerExpression,
 							memberStack[i].Member);
 				}
 
-				return readerExpresion;
+				return readerExpression;
 			}
 
 			protected override Expression VisitMethodCall(MethodCallExpression m)
@@ -3339,13 +3337,13 @@ namespace LinqToSql
 						// row's values.
 						if (m.Type.Name == "IQueryable`1")
 						{
-							MethodInfo asQueryableGeneric =
+							MethodInfo convertGeneric =
 								convert.MakeGenericMethod(new Type[] { m.Type });
 
 							return Expression.Convert(
 								Expression.Call(partialEval, Expression.Property(Expression.Quote(Expression.Lambda(base.VisitMethodCall(m))), "Body")),
 								m.Type,
-								asQueryableGeneric);
+								convertGeneric);
 						}
 					}
 
