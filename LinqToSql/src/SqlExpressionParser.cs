@@ -141,10 +141,7 @@ namespace LinqToSql
 				return executor;
 			}
 
-			object result =
-				ExecuteQueryableMethod(executor, new Stack<MethodCallExpression>(replayedMethods));
-
-			return result;
+			return ExecuteQueryableMethod(executor, new Stack<MethodCallExpression>(replayedMethods));
 		}
 
 		/// <summary>
@@ -859,7 +856,7 @@ namespace LinqToSql
 				returnType = selector.Type.GetGenericArguments()[1];
 				tableType = selector.Parameters[0].Type;
 				lambdaHandler = new LambdaExpressionHandler(indentLevel, selector, outerStatement.ParameterCount, outerStatement);
-				selectorExpression = (lambdaHandler.GetExpressionAsString(true)).ToString();
+				selectorExpression = lambdaHandler.GetExpressionAsString(true).ToString();
 			}
 
 			private SelectHandler(
@@ -889,14 +886,11 @@ namespace LinqToSql
 					return null;
 				}
 
-				SelectHandler selectHandler =
-					new SelectHandler(
-						outerStatement,
-						indentLevel,
-						expression,
-						aggregateType);
-
-				return selectHandler;
+				return new SelectHandler(
+					outerStatement,
+					indentLevel,
+					expression,
+					aggregateType);
 			}
 
 			public static SelectHandler GetSelectHandler(
@@ -1043,8 +1037,8 @@ namespace LinqToSql
 				StringBuilder sb =
 					new StringBuilder(lambdaHandler.ReplaceAliases(aliasedExpression));
 
-				sb.Replace(GetTypeGuid(tableType).ToString(), SqlExpressionParser.GetTableAlias(indentLevel).ToString());
-				sb.Replace(GetTypeGuid(returnType).ToString(), SqlExpressionParser.GetTableAlias(indentLevel).ToString());
+				sb.Replace(GetTypeGuid(tableType).ToString(), SqlExpressionParser.GetTableAlias(indentLevel));
+				sb.Replace(GetTypeGuid(returnType).ToString(), SqlExpressionParser.GetTableAlias(indentLevel));
 
 				return sb.ToString();
 			}
@@ -2476,7 +2470,7 @@ namespace LinqToSql
 					(LambdaExpression)method.Arguments[1];
 
 				MethodCallExpression call =
-					((LambdaExpression)method.Arguments[1]).Body as MethodCallExpression;
+					argument.Body as MethodCallExpression;
 
 				Type aggregateSourceType =
 					argument.Parameters[0].Type;
@@ -2498,7 +2492,7 @@ namespace LinqToSql
 					).Left;
 
 				Type pairType =
-					typeof(KeyAggregatePair<,>).GetGenericTypeDefinition().MakeGenericType(new Type[] { keyExpression.Type, argument.Body.Type });
+					typeof(KeyAggregatePair<,>).MakeGenericType(new Type[] { keyExpression.Type, argument.Body.Type });
 
 				ConstructorInfo pairConstructor =
 					pairType.GetConstructor(new Type[] { keyExpression.Type, argument.Body.Type });
@@ -2607,7 +2601,7 @@ namespace LinqToSql
 						sourceType.GetProperty(foreignKey));
 
 				BinaryExpression relationEquals =
-					Expression.Equal(relation, Expression.Constant(new BoxedConstant((tableAlias) + GetPrimaryKey(declaringType))));
+					Expression.Equal(relation, Expression.Constant(new BoxedConstant(tableAlias + GetPrimaryKey(declaringType))));
 
 				return relationEquals;
 			}
@@ -3082,7 +3076,7 @@ namespace LinqToSql
 			private static readonly MethodInfo countMethod =
 					queryableMethods.Where(a => a.Name == "Count" && a.GetParameters().Count() == 1).First();
 			private static readonly Type queryableType =
-				typeof(IQueryable<>).GetGenericTypeDefinition();
+				typeof(IQueryable<>);
 
 			public static MethodCallExpression GetSelectCall(Type sourceType)
 			{
@@ -3477,15 +3471,12 @@ namespace LinqToSql
 			/// </summary>
 			private int GetFieldPosition(string fieldName)
 			{
-				int fieldPosition = 0;
-
 				if (fieldPositions.ContainsKey(fieldName))
 				{
-					fieldPosition = fieldPositions[fieldName];
-					return fieldPosition;
+					return fieldPositions[fieldName];
 				}
 
-				fieldPosition = fieldPositions.Count();
+				int fieldPosition = fieldPositions.Count;
 
 				fieldPositions.Add(fieldName, fieldPosition);
 
@@ -3597,10 +3588,7 @@ namespace LinqToSql
 
 			private static T Convert<T>(Expression m)
 			{
-				MethodCallExpression asEnumerable =
-					m as MethodCallExpression;
-
-				return (T)Expression.Lambda(asEnumerable).Compile().DynamicInvoke();
+				return (T)Expression.Lambda(m).Compile().DynamicInvoke();
 			}
 		}
 
@@ -3799,7 +3787,7 @@ namespace LinqToSql
 
 				this.selectorParam =
 					Expression.Parameter(
-					typeof(KeyValuePair<,>).GetGenericTypeDefinition().MakeGenericType(new Type[] { leftSource.Type, rightSource.Type }), "source");
+					typeof(KeyValuePair<,>).MakeGenericType(new Type[] { leftSource.Type, rightSource.Type }), "source");
 
 				this.leftMemberInfo = this.selectorParam.Type.GetProperty("Key");
 				this.rightMemberInfo = this.selectorParam.Type.GetProperty("Value");
