@@ -12,9 +12,6 @@ namespace NorthwindLinqTest
         //Join
         public void Test9()
         {
-            var customers = this.customers;
-            var orders = this.orders;
-
             // Each joined row is one order with its customer, worth the sum of UnitPrice *
             // Quantity over its details. Rows are then grouped by contact name, so customers
             // sharing a name merge, and Country and City come from the first row of each group.
